@@ -16,7 +16,7 @@ namespace Example
             BackupUtils.Logger = Console.WriteLine;
             if (args[0] == "save")
             {
-                var saved = new BackupProfile { ProfileName = Path.GetFileNameWithoutExtension(args[1]), Server = args[2], Catalog = args[3], User = args[4], Password = args[5] };
+                var saved = new BackupProfile { Server = args[2], Catalog = args[3], User = args[4], Password = args[5] };
                 File.WriteAllText(args[1], saved.AsXmlString());
                 return;
             }

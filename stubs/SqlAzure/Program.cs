@@ -40,7 +40,7 @@ public static class Program
         var conn = new SqliteConnection("Data Source=" + Path.Combine(Environment.GetEnvironmentVariable("SQLAZURE_DATA") ?? ".", catalog + ".db") + ";Mode=ReadWrite");
         conn.Open();
         var cmd = conn.CreateCommand();
-        cmd.CommandText = "create temp view sysobjects as select name, 'U' as xtype from sqlite_master where type = 'table' and name not like 'sqlite_%'";
+        cmd.CommandText = "create temp view if not exists sysobjects as select name, 'U' as xtype from sqlite_master where type = 'table' and name not like 'sqlite_%'";
         cmd.ExecuteNonQuery();
         return conn;
     }
