@@ -31,7 +31,7 @@ public static class Program
     /// <summary>
     /// Checks the login (user@server or user) and password, then opens the catalog's existing file.
     /// </summary>
-    public static SqliteConnection Open(string catalog, string login, string password)
+    private static SqliteConnection Open(string catalog, string login, string password)
     {
         if (login.Split('@')[0] != Environment.GetEnvironmentVariable("SQLAZURE_USER") || password != Environment.GetEnvironmentVariable("SQLAZURE_PASSWORD"))
         {
