@@ -89,7 +89,7 @@ namespace TorraDex.SqlAzureBackup.Client.Code
             Logger("Checking pre-requisites...");
             foreach(var c in commands)
             {
-                var proc = new System.Diagnostics.Process();
+                using var proc = new System.Diagnostics.Process();
                 proc.StartInfo.FileName = c;
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.CreateNoWindow = true;
@@ -158,7 +158,7 @@ namespace TorraDex.SqlAzureBackup.Client.Code
 
                 for (int i = 0; i < retries; i++)
                 {
-                    Process proc = new Process();
+                    using Process proc = new Process();
                     proc.StartInfo.FileName = "bcp";
                     proc.StartInfo.Arguments = cmd;
                     proc.StartInfo.RedirectStandardOutput = true;
@@ -166,10 +166,11 @@ namespace TorraDex.SqlAzureBackup.Client.Code
                     proc.StartInfo.CreateNoWindow = true;
                     proc.StartInfo.UseShellExecute = false;
                     proc.Start();
-                    // Stdout is drained to the end before stderr is read, so a large stderr output
-                    // can fill its buffer and stall the child.
+                    // Stderr is read while stdout is drained, so neither pipe can fill and stall
+                    // the child.
+                    var errRead = proc.StandardError.ReadToEndAsync();
                     Logger(proc.StandardOutput.ReadToEnd());
-                    Logger(proc.StandardError.ReadToEnd());
+                    Logger(errRead.Result);
                     proc.WaitForExit();
                     if (proc.ExitCode == 0) break;
                     else
@@ -215,7 +216,7 @@ namespace TorraDex.SqlAzureBackup.Client.Code
 
                 for (int i = 0; i < retries; i++)
                 {
-                    Process proc = new Process();
+                    using Process proc = new Process();
                     proc.StartInfo.FileName = "bcp";
                     proc.StartInfo.Arguments = cmd;
                     proc.StartInfo.RedirectStandardOutput = true;
@@ -223,9 +224,10 @@ namespace TorraDex.SqlAzureBackup.Client.Code
                     proc.StartInfo.CreateNoWindow = true;
                     proc.StartInfo.UseShellExecute = false;
                     proc.Start();
+                    var errRead = proc.StandardError.ReadToEndAsync();
                     var msg = proc.StandardOutput.ReadToEnd();
                     Logger(msg);
-                    var err = proc.StandardError.ReadToEnd();
+                    var err = errRead.Result;
                     Logger(err);
                     proc.WaitForExit();
                     if (proc.ExitCode == 0) break;

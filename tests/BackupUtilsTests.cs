@@ -45,6 +45,28 @@ namespace TorraDex.SqlAzureBackup.Tests
             }
         }
 
+        /// <summary>
+        /// Runs a job with a bcp first on PATH that writes more to stderr than a pipe holds.
+        /// </summary>
+        private static T WithLoudBcp<T>(Func<T> job)
+        {
+            var bcp = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bcp");
+            File.WriteAllText(bcp, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\n");
+            File.SetUnixFileMode(bcp, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(bcp) + Path.PathSeparator + path);
+            try
+            {
+                var run = System.Threading.Tasks.Task.Run(job);
+                Assert.True(run.Wait(30000));
+                return run.Result;
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
         [Fact]
         public void CheckPrerequisitesStartsEachCommand()
         {
@@ -77,6 +99,7 @@ namespace TorraDex.SqlAzureBackup.Tests
             Assert.Equal(2, File.ReadAllLines(Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd"), "a.dat")).Length);
             Assert.Single(File.ReadAllLines(Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd"), "b.dat")));
             Assert.False(BackupUtils.BackupDatabase(dir, _prof, new[] { "missing", "a" }));
+            Assert.True(WithLoudBcp(() => BackupUtils.BackupDatabase(dir, _prof, new[] { "a" }, retries: 1)));
         }
 
         [Fact]
@@ -91,6 +114,7 @@ namespace TorraDex.SqlAzureBackup.Tests
             Assert.Equal("two", Sql("target", "select name from a where id = 2"));
             Assert.Equal(RestoreIssue.DuplicateKey, BackupUtils.RestoreDatabase(folder, target, new[] { "b" }, retries: 1));
             Assert.Equal(RestoreIssue.GenericIssue, BackupUtils.RestoreDatabase(folder, target, new[] { "missing" }, retries: 1));
+            Assert.Equal(RestoreIssue.None, WithLoudBcp(() => BackupUtils.RestoreDatabase(folder, target, new[] { "a" }, retries: 1)));
         }
     }
 }
