@@ -27,8 +27,7 @@ namespace TorraDex.SqlAzureBackup.Client.Code
         {
             var ser = new System.Xml.Serialization.XmlSerializer(typeof(T));
 
-            var rs = (T)ser.Deserialize(new System.IO.StringReader(self));
-            return rs;
+            return (T)ser.Deserialize(new System.IO.StringReader(self));
         }
     }
 }
