@@ -227,8 +227,7 @@ namespace TorraDex.SqlAzureBackup.Client.Code
                     var errRead = proc.StandardError.ReadToEndAsync();
                     var msg = proc.StandardOutput.ReadToEnd();
                     Logger(msg);
-                    var err = errRead.Result;
-                    Logger(err);
+                    Logger(errRead.Result);
                     proc.WaitForExit();
                     if (proc.ExitCode == 0) break;
                     else
